@@ -1,0 +1,16 @@
+using System;
+
+namespace RinRServer
+{
+    /// <summary>
+    /// Every log line goes to the console with a "Debug:" prefix.
+    /// </summary>
+    public static class Debug
+    {
+        public static void Write(string s)
+        {
+            bool give = false;
+            Console.WriteLine("Debug: " + s);
+        }
+    }
+}

@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using RidR;
+
+namespace RinRServer
+{
+    /// <summary>
+    /// Tracks one game on a tile grid: robot positions, stun and recharge deadlines, and laser
+    /// lifetimes per tile. Robots are keyed by BotId, which is team times ten plus role.
+    /// </summary>
+    class Game
+    {
+        private readonly Dictionary<Position, RobotInfo> _bots;
+        private readonly Dictionary<int, DateTime> _energy;
+        private readonly int _height;
+        private readonly TimeSpan _laserTime;
+        private readonly TimeSpan _stunTime;
+        private readonly TimeSpan _rechargeTime;
+        private readonly LaserData[,] _lasers;
+        private readonly Dictionary<int, DateTime> _timeOut;
+        /// <summary>
+        /// Maps each BotId to the tile it is sent back to when it steps onto water.
+        /// </summary>
+        private readonly Dictionary<int, Position> _start;
+        private readonly TileType[,] _tiles;
+        private readonly int _width;
+
+        public Game(TileType[,] width, GameInfo height, Dictionary<int, RobotInfo> acceptedBots, List<int> spectators)
+        {
+            Debug.Write("Game started.");
+
+        }
+
+        /// <summary>
+        /// A robot that is still stunned does not move. Pushing into an occupied tile first moves
+        /// the occupant the same way, recursively, so a whole row of robots shifts or none of them
+        /// does.
+        /// </summary>
+        public bool Move(RobotInfo bot, Orientation direction)
+        {
+            if (_timeOut[BotId(bot)] > DateTime.Now)
+            {
+                StillStunned(bot);
+                return false;
+            }
+            Position originPos = FindBot(bot);
+
+            // Leaving a tile that still holds a live laser stuns the robot, even though the move
+            // itself still goes ahead.
+            if (_lasers[originPos.X, originPos.Y].EndTime > DateTime.Now)
+                Hit(bot);
+
+            Position destPos = originPos;
+            switch (direction)
+            {
+                case Orientation.North:
+                    destPos.Y--;
+                    break;
+                case Orientation.East:
+                    destPos.X++;
+                    break;
+                case Orientation.South:
+                    destPos.Y++;
+                    break;
+                case Orientation.West:
+                    destPos.X--;
+                    break;
+            }
+
+            // Off-map tiles read as Block, so the edge of the map stops movement the same way a
+            // wall does.
+            if (TileAt(destPos) == TileType.Block)
+                return false;
+            // Water does not end the move. It sends the robot back to its start tile through Rift.
+            if (TileAt(destPos) == TileType.Water)
+                return Rift(bot);
+
+            if (_bots.ContainsKey(destPos))
+                if (Move(_bots[destPos], direction))
+                    bot.Position = destPos;
+                else return false;
+            else
+                bot.Position = destPos;
+            // Arriving on a lit tile stuns the robot too. A robot on a beam tile can therefore be
+            // hit twice in one move.
+            if (_lasers[destPos.X, destPos.Y].EndTime > DateTime.Now)
+                Hit(bot);
+            return true;
+        }
+
+        void StillStunned(RobotInfo bot)
+        {
+            var stillStunned = (_timeOut[BotId(bot)] - DateTime.Now).Milliseconds;
+        }
+
+        /// <summary>
+        /// Resets the stun deadline to now plus the stun time. Calling it again extends the stun
+        /// rather than stacking it.
+        /// </summary>
+        private void Hit(RobotInfo bot)
+        {
+            _timeOut[BotId(bot)] = DateTime.Now + _stunTime;
+
+            var stunned = (_timeOut[BotId(bot)] - DateTime.Now).Milliseconds;
+        }
+
+
+        /// <summary>
+        /// A shot fails if the bot is stunned, still recharging, or asks for a range above 10.
+        /// </summary>
+        public bool Shoot(RobotInfo bot, int range)
+        {
+            if (_timeOut[BotId(bot)] > DateTime.Now)
+            {
+                StillStunned(bot);
+                return false;
+            }
+            else if (_energy[BotId(bot)] > DateTime.Now || range > 10)
+            {
+                Debug.Write("Not enough energy for shot. (Bot " + BotId(bot) + ")");
+                return false;
+            }
+
+            Position originPos = FindBot(bot);
+            // The recharge deadline is now plus range times the recharge time. For example, a
+            // range of 4 with a 500 ms recharge puts the next shot 2 s away.
+            _energy[BotId(bot)] = DateTime.Now;
+            for (int i = 0; i < range; i++)
+            {
+                _energy[BotId(bot)] += _rechargeTime;
+            }
+            Laser(originPos, range, bot.Orientation);
+            return true;
+        }
+
+        /// <summary>
+        /// Lights up to range tiles in a line, starting at the tile next to origin. The beam stops
+        /// at the first Block tile or the map edge. A range of 0 lights nothing.
+        /// </summary>
+        public void Laser(Position origin, int range, Orientation orientation)
+        {
+            if (range == 0)
+                return;
+            Position location = origin;
+            switch (orientation)
+            {
+                case Orientation.North:
+                    location.Y--;
+                    break;
+                case Orientation.East:
+                    location.X++;
+                    break;
+                case Orientation.South:
+                    location.Y++;
+                    break;
+                case Orientation.West:
+                    location.X--;
+                    break;
+            }
+
+            if (TileAt(location) == TileType.Block)
+                return;
+
+            // A tile's end time is only ever pushed later, so a newer beam never shortens one that
+            // is already on it.
+            if (_lasers[location.X, location.Y].EndTime < DateTime.Now + _laserTime)
+                _lasers[location.X, location.Y].EndTime = DateTime.Now + _laserTime;
+
+            Laser(location, range - 1, orientation);
+        }
+
+        /// <summary>
+        /// Sends the bot to its start tile. If another robot stands there, that robot is rifted
+        /// first, following the same all-or-nothing chain as pushing in Move.
+        /// </summary>
+        private bool Rift(RobotInfo bot)
+        {
+            Position location = _start[BotId(bot)];
+            if (TileAt(location) == TileType.Block)
+                return false;
+
+            if (_bots.ContainsKey(location))
+                if (Rift(_bots[location]))
+                    bot.Position = location;
+                else
+                    return false;
+            else
+                bot.Position = location;
+
+            return true;
+        }
+
+        TileType TileAt(Position location)
+        {
+            // Any coordinate outside the width by height bounds counts as Block, so callers never
+            // index the tile array out of range.
+            if (location.X < 0 || location.X >= _width || location.Y < 0 || location.Y >= _height)
+                return TileType.Block;
+            return _tiles[location.X, location.Y];
+        }
+
+        /// <summary>
+        /// Searches by value across the _bots keys. When the bot is absent, it logs this and
+        /// returns a default Position.
+        /// </summary>
+        private Position FindBot(RobotInfo bot)
+        {
+            foreach (var pair in _bots.Where(pair => pair.Value.Equals(bot)))
+                return pair.Key;
+
+            Debug.Write("Bot " + BotId(bot) + " not found on map.");
+            return new Position();
+        }
+
+        /// <summary>
+        /// For example, team 2 with role value 3 gives id 23. Ids stay unique only while role
+        /// values are below 10.
+        /// </summary>
+        private static int BotId(RobotInfo bot)
+        {
+            return (int) bot.TeamRole + 10*bot.Team;
+        }
+    }
+}

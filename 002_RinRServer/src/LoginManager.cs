@@ -1,0 +1,9 @@
+namespace RinRServer
+{
+    /// <summary>
+    /// Holds no state or behaviour.
+    /// </summary>
+    class LoginManager
+    {
+    }
+}
