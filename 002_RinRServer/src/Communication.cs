@@ -45,11 +45,15 @@ namespace RinRServer
                     ReceiveMessage(sendingID, message);
                     return;
                 }
-            _receivedMessages[sendingID].Enqueue(message);
-            // Each message gets its own handler thread. The handler dequeues just one item, so
-            // queue order holds, but the order in which threads run decides which message is
-            // dispatched first.
-            new Thread(HandleReceivedMessages).Start(_receivedMessages.First(x => x.Key == sendingID));
+            // The lock keeps OpenConnection from adding a queue while this one is looked up.
+            lock (LOCK)
+            {
+                _receivedMessages[sendingID].Enqueue(message);
+                // Each message gets its own handler thread. The handler dequeues just one item, so
+                // queue order holds, but the order in which threads run decides which message is
+                // dispatched first.
+                new Thread(HandleReceivedMessages).Start(_receivedMessages.First(x => x.Key == sendingID));
+            }
         }
         /// <summary>
         /// Waits up to five times, 5 s apart, for the port's send queue to exist, then logs the
@@ -73,8 +77,13 @@ namespace RinRServer
                 }
                 else break;
             }
-            _sentMessages[receivingID].Enqueue(message);
-            new Thread(HandleSentMessages).Start(_sentMessages.First(x => x.Key == receivingID));
+            lock (LOCK)
+            {
+                var queue = _sentMessages.First(x => x.Key == receivingID);
+                lock (queue.Value)
+                    queue.Value.Enqueue(message);
+                new Thread(HandleSentMessages).Start(queue);
+            }
         }
 
         /// <summary>
@@ -115,7 +124,7 @@ namespace RinRServer
 
         /// <summary>
         /// Sends one queued message, if there is one. A thread that finds the queue empty just
-        /// exits.
+        /// exits. The queue is locked while its head is sent, so messages leave in queue order.
         /// </summary>
         private void HandleSentMessages(object obj)
         {
@@ -123,10 +132,13 @@ namespace RinRServer
             int key = keyPair.Key;
             Queue<string> queue = keyPair.Value;
 
-            if (queue.Count == 0)
-                return;
+            lock (queue)
+            {
+                if (queue.Count == 0)
+                    return;
 
-            _connect.SendMessage(key, queue.Dequeue());
+                _connect.SendMessage(key, queue.Dequeue());
+            }
         }
 
         private void HandleReceivedMessages(object obj)
@@ -167,7 +179,7 @@ namespace RinRServer
                             OnReadPlay(key, name, role);
                             break;
                         }
-                    case ClientMessageType.StartPos:
+                    case ClientMessageType.StartPosition:
                         {
                             int id;
                             Position position;
@@ -178,7 +190,7 @@ namespace RinRServer
                         }
                     case ClientMessageType.Move:
                         {
-                            Move move;
+                            Orientation move;
                             int moveCode;
                             ServerProtocolHelper.ReadMoveCommand(parameters, out move, out moveCode);
                             OnReadMove(key, move, moveCode);
@@ -196,7 +208,7 @@ namespace RinRServer
                         break;
                     // Unknown should never pass the validity check. It is logged and dispatch goes
                     // on.
-                    case ClientMessageType.Unknown:
+                    case ClientMessageType.UnknownCommand:
                         Debug.Write("Danger! Unknown command from " + key + " got through valid check. Danger!");
                         break;
                     default:
@@ -212,10 +224,12 @@ namespace RinRServer
 
         void OnReadShoot(int port, int range, int moveCode)
         {
+            _server.ReceivedShoot(port, range, moveCode);
         }
 
-        void OnReadMove(int port, Move move, int moveCode)
+        void OnReadMove(int port, Orientation move, int moveCode)
         {
+            _server.ReceivedMove(port, move, moveCode);
         }
 
         void OnReadStartPos(int port, int positionID, Position position, Orientation orientation)

@@ -20,16 +20,31 @@ namespace RinRServer
         private readonly LaserData[,] _lasers;
         private readonly Dictionary<int, DateTime> _timeOut;
         /// <summary>
-        /// Maps each BotId to the tile it is sent back to when it steps onto water.
+        /// Maps each BotId to the tile it is sent back to when it steps onto a rift.
         /// </summary>
         private readonly Dictionary<int, Position> _start;
         private readonly TileType[,] _tiles;
         private readonly int _width;
+        // Hits since the last game state was sent
+        private readonly List<HitEvent> _hits = new List<HitEvent>();
 
-        public Game(TileType[,] width, GameInfo height, Dictionary<int, RobotInfo> acceptedBots, List<int> spectators)
+        /// <summary>
+        /// The map is indexed [x, y]. GameInfo's times are in hundredths of a second.
+        /// </summary>
+        public Game(TileType[,] map, GameInfo info, Dictionary<int, RobotInfo> acceptedBots, List<int> spectators)
         {
             Debug.Write("Game started.");
-
+            _tiles = map;
+            _width = map.GetLength(0);
+            _height = map.GetLength(1);
+            _lasers = new LaserData[_width, _height];
+            _bots = acceptedBots.Values.ToDictionary(bot => bot.Position);
+            _start = acceptedBots.Values.ToDictionary(BotId, bot => bot.Position);
+            _timeOut = acceptedBots.Values.ToDictionary(BotId, bot => DateTime.MinValue);
+            _energy = acceptedBots.Values.ToDictionary(BotId, bot => DateTime.MinValue);
+            _laserTime = TimeSpan.FromMilliseconds(10 * info.ShootTime);
+            _stunTime = TimeSpan.FromMilliseconds(10 * info.StunTime);
+            _rechargeTime = TimeSpan.FromMilliseconds(10 * info.ChargeTime);
         }
 
         /// <summary>
@@ -68,20 +83,20 @@ namespace RinRServer
                     break;
             }
 
-            // Off-map tiles read as Block, so the edge of the map stops movement the same way a
+            // Off-map tiles read as Wall, so the edge of the map stops movement the same way a
             // wall does.
-            if (TileAt(destPos) == TileType.Block)
+            if (TileAt(destPos) == TileType.Wall)
                 return false;
-            // Water does not end the move. It sends the robot back to its start tile through Rift.
-            if (TileAt(destPos) == TileType.Water)
+            // A rift does not end the move. It sends the robot back to its start tile through Rift.
+            if (TileAt(destPos) == TileType.Rift)
                 return Rift(bot);
 
             if (_bots.ContainsKey(destPos))
                 if (Move(_bots[destPos], direction))
-                    bot.Position = destPos;
+                    Place(bot, destPos);
                 else return false;
             else
-                bot.Position = destPos;
+                Place(bot, destPos);
             // Arriving on a lit tile stuns the robot too. A robot on a beam tile can therefore be
             // hit twice in one move.
             if (_lasers[destPos.X, destPos.Y].EndTime > DateTime.Now)
@@ -101,6 +116,7 @@ namespace RinRServer
         private void Hit(RobotInfo bot)
         {
             _timeOut[BotId(bot)] = DateTime.Now + _stunTime;
+            _hits.Add(new HitEvent { RobotCode = BotId(bot) });
 
             var stunned = (_timeOut[BotId(bot)] - DateTime.Now).Milliseconds;
         }
@@ -136,7 +152,7 @@ namespace RinRServer
 
         /// <summary>
         /// Lights up to range tiles in a line, starting at the tile next to origin. The beam stops
-        /// at the first Block tile or the map edge. A range of 0 lights nothing.
+        /// at the first Wall tile or the map edge. A range of 0 lights nothing.
         /// </summary>
         public void Laser(Position origin, int range, Orientation orientation)
         {
@@ -159,13 +175,14 @@ namespace RinRServer
                     break;
             }
 
-            if (TileAt(location) == TileType.Block)
+            if (TileAt(location) == TileType.Wall)
                 return;
 
             // A tile's end time is only ever pushed later, so a newer beam never shortens one that
             // is already on it.
             if (_lasers[location.X, location.Y].EndTime < DateTime.Now + _laserTime)
                 _lasers[location.X, location.Y].EndTime = DateTime.Now + _laserTime;
+            _lasers[location.X, location.Y].Range = new LaserRange { Position = location, Orientation = orientation };
 
             Laser(location, range - 1, orientation);
         }
@@ -177,26 +194,54 @@ namespace RinRServer
         private bool Rift(RobotInfo bot)
         {
             Position location = _start[BotId(bot)];
-            if (TileAt(location) == TileType.Block)
+            if (TileAt(location) == TileType.Wall)
                 return false;
 
             if (_bots.ContainsKey(location))
                 if (Rift(_bots[location]))
-                    bot.Position = location;
+                    Place(bot, location);
                 else
                     return false;
             else
-                bot.Position = location;
+                Place(bot, location);
 
             return true;
         }
 
+        /// <summary>
+        /// Moves the robot and its key in _bots to the new tile together.
+        /// </summary>
+        private void Place(RobotInfo bot, Position location)
+        {
+            _bots.Remove(bot.Position);
+            bot.Position = location;
+            _bots[location] = bot;
+        }
+
+        /// <summary>
+        /// Every tile whose laser is still live.
+        /// </summary>
+        public List<LaserRange> LiveLasers()
+        {
+            return _lasers.Cast<LaserData>().Where(laser => laser.EndTime > DateTime.Now).Select(laser => laser.Range).ToList();
+        }
+
+        /// <summary>
+        /// Returns the hits since the last call and forgets them.
+        /// </summary>
+        public List<HitEvent> TakeHits()
+        {
+            var hits = new List<HitEvent>(_hits);
+            _hits.Clear();
+            return hits;
+        }
+
         TileType TileAt(Position location)
         {
-            // Any coordinate outside the width by height bounds counts as Block, so callers never
+            // Any coordinate outside the width by height bounds counts as Wall, so callers never
             // index the tile array out of range.
             if (location.X < 0 || location.X >= _width || location.Y < 0 || location.Y >= _height)
-                return TileType.Block;
+                return TileType.Wall;
             return _tiles[location.X, location.Y];
         }
 

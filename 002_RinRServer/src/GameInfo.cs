@@ -15,7 +15,7 @@ namespace RinRServer
     {
         public int BotID;
         public int Range;
-        public Move Direction;
+        public Orientation Direction;
         public MoveType Type;
     }
 

@@ -120,37 +120,37 @@ namespace RinRServer
             _map[17, 7] = TileType.Wall;
             _map[17, 6] = TileType.Wall;
 
-            _map[23, 16] = TileType.Me;
-            _map[23, 15] = TileType.Me;
-            _map[22, 16] = TileType.Me;
-            _map[22, 15] = TileType.Me;
+            _map[23, 16] = TileType.Crystal;
+            _map[23, 15] = TileType.Crystal;
+            _map[22, 16] = TileType.Crystal;
+            _map[22, 15] = TileType.Crystal;
 
-            _map[19, 29] = TileType.Me;
-            _map[19, 28] = TileType.Me;
-            _map[18, 29] = TileType.Me;
-            _map[18, 29] = TileType.Me;
+            _map[19, 29] = TileType.Crystal;
+            _map[19, 28] = TileType.Crystal;
+            _map[18, 29] = TileType.Crystal;
+            _map[18, 28] = TileType.Crystal;
 
-            _map[17, 9] = TileType.Me;
-            _map[17, 10] = TileType.Me;
-            _map[16, 9] = TileType.Me;
-            _map[16, 10] = TileType.Me;
+            _map[17, 9] = TileType.Crystal;
+            _map[17, 10] = TileType.Crystal;
+            _map[16, 9] = TileType.Crystal;
+            _map[16, 10] = TileType.Crystal;
 
 
-            _map[11, 21] = TileType.Me;
-            _map[11, 20] = TileType.Me;
-            _map[10, 21] = TileType.Me;
-            _map[10, 20] = TileType.Me;
+            _map[11, 21] = TileType.Crystal;
+            _map[11, 20] = TileType.Crystal;
+            _map[10, 21] = TileType.Crystal;
+            _map[10, 20] = TileType.Crystal;
 
-            _map[8, 17] = TileType.Forbidden;
-            _map[31, 29] = TileType.Forbidden;
-            _map[31, 14] = TileType.Forbidden;
+            _map[8, 17] = TileType.Rift;
+            _map[31, 29] = TileType.Rift;
+            _map[31, 14] = TileType.Rift;
 
-            _map[27, 7] = TileType.Forbidden;
-            _map[26, 22] = TileType.Forbidden;
-            _map[19, 16] = TileType.Forbidden;
+            _map[27, 7] = TileType.Rift;
+            _map[26, 22] = TileType.Rift;
+            _map[19, 16] = TileType.Rift;
 
-            _map[12, 9] = TileType.Forbidden;
-            _map[11, 27] = TileType.Forbidden;
+            _map[12, 9] = TileType.Rift;
+            _map[11, 27] = TileType.Rift;
         }
 
         public void StartGame()
@@ -249,12 +249,12 @@ namespace RinRServer
             if (requests >= botsParticipating)
             {
                 // Only the position of the bot whose request completed the team is checked against
-                // taken positions, and on acknowledgement that same position and orientation are
-                // given to every team member.
+                // taken positions. On acknowledgement every team member gets the position it
+                // requested itself, and all of them the orientation of the completing request.
                 if (_takenPositions.Contains(position))
                     SendNotAcknowledgedRequest(botInfo);
                 else
-                    SendAcknowledgedRequest(botInfo, position, orientation);
+                    SendAcknowledgedRequest(botInfo, orientation);
             }
 
             // The Game is created once the count of taken positions reaches the count of accepted
@@ -263,7 +263,11 @@ namespace RinRServer
             var start = _takenPositions.Count;
             var end = _acceptedBots.Count;
             if (start >= end)
+            {
                 _game = new Game(_map, _info, _acceptedBots, _spectators);
+                foreach (var bot in _acceptedBots.Keys)
+                    _comm.SendStart(bot, 0);
+            }
 
         }
 
@@ -287,10 +291,11 @@ namespace RinRServer
             return false;
         }
 
-        private void SendAcknowledgedRequest(RobotInfo botInfo, Position position, Orientation orientation)
+        private void SendAcknowledgedRequest(RobotInfo botInfo, Orientation orientation)
         {
             foreach (var bot in GetTeam(botInfo).ToList())
             {
+                var position = _botPositionRequests[bot.Value];
                 _takenPositions.Add(position);
 
                 _comm.SendAcknowledge(bot.Key);
@@ -379,6 +384,56 @@ namespace RinRServer
             _acceptedBots.Remove(port);
         }
 
+        public void ReceivedMove(int port, Orientation direction, int moveCode)
+        {
+            if (NotInGame(port, "move"))
+                return;
+            _game.Move(_acceptedBots[port], direction);
+            SendGameState(port, moveCode);
+        }
+
+        public void ReceivedShoot(int port, int range, int moveCode)
+        {
+            if (NotInGame(port, "shot"))
+                return;
+            _game.Shoot(_acceptedBots[port], range);
+            SendGameState(port, moveCode);
+        }
+
+        private bool NotInGame(int port, string action)
+        {
+            if (_game == null || !_acceptedBots.ContainsKey(port))
+            {
+                Debug.Write("Dropped " + action + " from port " + port + ": no game with this bot is running.");
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The bot sees the robots and live lasers within SightRadius of its own robot; spectators
+        /// see the whole map. Both get the hits since the last game state.
+        /// </summary>
+        private void SendGameState(int port, int moveCode)
+        {
+            var own = _acceptedBots[port].Position;
+            var robots = _acceptedBots.Values.ToList();
+            var lasers = _game.LiveLasers();
+            var hits = _game.TakeHits();
+            var scores = new List<ScoreEvent>();
+            _comm.SendGameState(port, moveCode, robots.Where(bot => InSight(own, bot.Position)).ToList(),
+                lasers.Where(laser => InSight(own, laser.Position)).ToList(), scores, hits);
+            foreach (var spect in _spectators)
+                _comm.SendGameState(spect, moveCode, robots, lasers, scores, hits, true);
+        }
+
+        private bool InSight(Position own, Position other)
+        {
+            var dx = other.X - own.X;
+            var dy = other.Y - own.Y;
+            return dx * dx + dy * dy <= _info.SightRadius * _info.SightRadius;
+        }
+
         public void ReceivedSpectate(int port)
         {
             _spectators.Add(port);
@@ -423,9 +478,9 @@ namespace RinRServer
                            TeamRole = pair.Key.Item2
                        };
 
-                    _comm.SendAcknowledge(port);
-
                     _acceptedBots.Add(port, info);
+
+                    _comm.SendAcknowledge(port);
                 }
             }
         }
