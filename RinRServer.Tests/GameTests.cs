@@ -100,6 +100,11 @@ namespace RinRServer.Tests
             Assert.Equal(new Position(2, 1), robot.Position);
             Assert.True(game.Move(robot, Orientation.East));
             Assert.Equal(new Position(1, 0), robot.Position);
+
+            // From its own start tile a rift leaves the robot where it is.
+            map[0, 0] = TileType.Rift;
+            Assert.True(game.Move(robot, Orientation.West));
+            Assert.Equal(new Position(1, 0), robot.Position);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Net;
 using Xunit;
 
 namespace RinRServer.Tests
@@ -111,13 +112,34 @@ namespace RinRServer.Tests
         public void ThirdFalseStartPosDisqualifiesTheBot()
         {
             var match = new Match();
+            var blue = new[] { new Client(match.Port), new Client(match.Port), new Client(match.Port) };
             match.Join();
+            blue[0].Send("PLAY blue Leader");
+            blue[1].Send("PLAY blue Soldier");
+            blue[2].Send("PLAY blue Accordion");
+            foreach (var bot in blue)
+                bot.WaitFor("ACK");
             match.Start();
-            match.Leader.Send("STARTPOS 5 4 5 East");
+            // A second request while the first one is on record is false too.
+            match.Leader.Send("STARTPOS 5 0 5 East");
+            match.Leader.Send("STARTPOS 5 1 5 East");
             match.Leader.Send("STARTPOS 99 0 99 East");
             match.Leader.Send("STARTPOS 6 0 5 East");
             match.Leader.WaitUntil(lines => lines.Count(line => line == "FALSE") == 3 && lines.Contains("DISQUALIFIED"));
             match.Spectator.WaitFor("DISQUALIFIED 11");
+
+            // The rest of the team takes its tiles without the disqualified bot's request.
+            match.Soldier.Send("STARTPOS 5 1 5 East");
+            match.Accordion.Send("STARTPOS 5 2 5 East");
+            foreach (var bot in new[] { match.Soldier, match.Accordion })
+                bot.WaitUntil(lines => lines.Count(line => line == "ACK") == 2);
+            // Another team in set 5 is refused, though the tile of its last request is free.
+            blue[1].Send("STARTPOS 5 1 5 East");
+            blue[2].Send("STARTPOS 5 2 5 East");
+            match.WaitUntilHandled(blue[1], blue[2]);
+            blue[0].Send("STARTPOS 5 0 5 East");
+            foreach (var bot in blue)
+                bot.WaitFor("NAK");
         }
 
         [Fact]
@@ -128,6 +150,11 @@ namespace RinRServer.Tests
             other.Send("PLAY red Captain");
             other.WaitFor(Client.Closed);
             match.Join();
+
+            // A client from another address on a port already connected is closed.
+            var twin = new Client(match.Port, new IPEndPoint(IPAddress.Parse("127.0.0.2"), match.Leader.LocalPort));
+            twin.WaitFor(Client.Closed);
+            match.WaitUntilHandled(match.Leader);
         }
     }
 }

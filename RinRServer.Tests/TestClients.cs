@@ -60,10 +60,12 @@ namespace RinRServer.Tests
     {
         public const string Closed = "(connection closed)";
         private readonly StreamWriter _writer;
+        public readonly int LocalPort;
 
-        public Client(int port)
+        public Client(int port, IPEndPoint local = null)
         {
-            var tcp = Connect(port);
+            var tcp = Connect(port, local);
+            LocalPort = ((IPEndPoint) tcp.Client.LocalEndPoint).Port;
             _writer = new StreamWriter(tcp.GetStream()) { AutoFlush = true };
             var reader = new StreamReader(tcp.GetStream());
             new Thread(() =>
@@ -82,12 +84,12 @@ namespace RinRServer.Tests
         }
 
         // The listener starts on a thread of its own, so the first tries may come too early.
-        private static TcpClient Connect(int port)
+        private static TcpClient Connect(int port, IPEndPoint local)
         {
             var deadline = DateTime.Now + TimeSpan.FromSeconds(10);
             while (true)
             {
-                var tcp = new TcpClient();
+                var tcp = local == null ? new TcpClient() : new TcpClient(local);
                 try
                 {
                     tcp.Connect(IPAddress.Loopback, port);

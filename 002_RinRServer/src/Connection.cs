@@ -17,8 +17,8 @@ namespace RinRServer
 
         private readonly TcpListener _tcpListener;
         /// <summary>
-        /// The dictionary is keyed by the remote port alone, so two clients using the same port
-        /// from different addresses would collide.
+        /// The dictionary is keyed by the remote port alone, so of two clients using the same port
+        /// from different addresses the second is closed.
         /// </summary>
         public Dictionary<int, TcpClient> _connections = new Dictionary<int, TcpClient>();
         private object LOCK = new object();
@@ -91,7 +91,12 @@ namespace RinRServer
             var ip = ((IPEndPoint) (((TcpClient) client).Client.RemoteEndPoint)).Address;
             var port = ((IPEndPoint)(((TcpClient)client).Client.RemoteEndPoint)).Port;
 
-            _connections.Add(port,((TcpClient)client));
+            lock (LOCK)
+                if (!_connections.TryAdd(port, ((TcpClient)client)))
+                {
+                    ((TcpClient)client).Close();
+                    return;
+                }
 
             _comm.OpenConnection(new IPEndPoint(ip, port));
 
@@ -120,6 +125,7 @@ namespace RinRServer
                     break;
                 }
             }
+            CloseConnection(port);
         }
 
         /// <summary>

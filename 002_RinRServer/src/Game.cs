@@ -123,7 +123,8 @@ namespace RinRServer
 
 
         /// <summary>
-        /// A shot fails if the bot is stunned, still recharging, or asks for a range above 10.
+        /// A shot fails if the bot is stunned, still recharging, or asks for a range below 0 or
+        /// above 10.
         /// </summary>
         public bool Shoot(RobotInfo bot, int range)
         {
@@ -132,7 +133,7 @@ namespace RinRServer
                 StillStunned(bot);
                 return false;
             }
-            else if (_energy[BotId(bot)] > DateTime.Now || range > 10)
+            else if (_energy[BotId(bot)] > DateTime.Now || range < 0 || range > 10)
             {
                 Debug.Write("Not enough energy for shot. (Bot " + BotId(bot) + ")");
                 return false;
@@ -197,7 +198,7 @@ namespace RinRServer
             if (TileAt(location) == TileType.Wall)
                 return false;
 
-            if (_bots.ContainsKey(location))
+            if (_bots.ContainsKey(location) && !_bots[location].Equals(bot))
                 if (Rift(_bots[location]))
                     Place(bot, location);
                 else

@@ -248,10 +248,10 @@ namespace RinRServer
             var botsParticipating = _acceptedBots.Values.Count(bot => bot.Team == botInfo.Team);
             if (requests >= botsParticipating)
             {
-                // Only the position of the bot whose request completed the team is checked against
-                // taken positions. On acknowledgement every team member gets the position it
-                // requested itself, and all of them the orientation of the completing request.
-                if (_takenPositions.Contains(position))
+                // Every position the team requested is checked against taken positions. On
+                // acknowledgement every team member gets the position it requested itself, and all
+                // of them the orientation of the completing request.
+                if (_botPositionRequests.Any(pair => pair.Key.Team == botInfo.Team && _takenPositions.Contains(pair.Value)))
                     SendNotAcknowledgedRequest(botInfo);
                 else
                     SendAcknowledgedRequest(botInfo, orientation);
@@ -338,7 +338,9 @@ namespace RinRServer
             // not-acknowledged round.
             var someoneAlreadyPickedSet = _teamSetRequests.ContainsKey(botInfo.Team) 
                                             && _teamSetRequests[botInfo.Team].PositionID != positionID;
-            var falseness = !isStartSet || !isRealSet || alreadyReceivedPosition || someoneAlreadyPickedSet;
+            // A bot whose request is still on record, pending or acknowledged, may not request again.
+            var alreadyRequested = _botPositionRequests.ContainsKey(botInfo);
+            var falseness = !isStartSet || !isRealSet || alreadyReceivedPosition || someoneAlreadyPickedSet || alreadyRequested;
 
             if (falseness)
             {
@@ -381,6 +383,7 @@ namespace RinRServer
             {
                 _comm.SendDisqualifiedToSpectator(spect, int.Parse(_acceptedBots[port].BotCode));
             }
+            _botPositionRequests.Remove(_acceptedBots[port]);
             _acceptedBots.Remove(port);
         }
 
