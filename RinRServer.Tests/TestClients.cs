@@ -9,7 +9,7 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
-// Server.OwnID and the console are shared by every server in the process.
+// Server.OwnPort and the console are shared by every server in the process.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RinRServer.Tests

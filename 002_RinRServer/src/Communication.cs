@@ -25,7 +25,7 @@ namespace RinRServer
         public Communication(Server server)
         {
             _server = server;
-            _connect = new Connection(Server.OwnID, this);
+            _connect = new Connection(Server.OwnPort, this);
         }
 
         /// <summary>

@@ -22,8 +22,8 @@ namespace RinRServer
         private readonly Dictionary<Tuple<string, TeamRole>, int> _waitingBots = new Dictionary<Tuple<string, TeamRole>, int>();
         private readonly List<Team> _teams = new List<Team>();
 
-        // The number of this server's process
-        public static int OwnID;
+        // The port this server listens on
+        public static int OwnPort;
 
         // Whether or not the start position sets have been sent to the bots
         private bool _startPositionsAnnounced;
@@ -74,10 +74,10 @@ namespace RinRServer
 
         public void Initialize(string[] args)
         {
-            // The server's own number comes from args[1], so at least two arguments are required;
+            // The server's port comes from args[1], so at least two arguments are required;
             // a missing or non-numeric value throws before anything else is set up.
-            OwnID = int.Parse(args[1]);
-            System.Console.Title = "Server: " + OwnID;
+            OwnPort = int.Parse(args[1]);
+            System.Console.Title = "Server: " + OwnPort;
             Debug.Write("Program Started");
 
             CreateMap();
