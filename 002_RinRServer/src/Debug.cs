@@ -9,7 +9,6 @@ namespace RinRServer
     {
         public static void Write(string s)
         {
-            bool give = false;
             Console.WriteLine("Debug: " + s);
         }
     }

@@ -106,7 +106,6 @@ namespace RinRServer
 
         void StillStunned(RobotInfo bot)
         {
-            var stillStunned = (_timeOut[BotId(bot)] - DateTime.Now).Milliseconds;
         }
 
         /// <summary>
@@ -117,8 +116,6 @@ namespace RinRServer
         {
             _timeOut[BotId(bot)] = DateTime.Now + _stunTime;
             _hits.Add(new HitEvent { RobotCode = BotId(bot) });
-
-            var stunned = (_timeOut[BotId(bot)] - DateTime.Now).Milliseconds;
         }
 
 

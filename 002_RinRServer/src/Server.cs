@@ -260,9 +260,7 @@ namespace RinRServer
             // The Game is created once the count of taken positions reaches the count of accepted
             // bots; each acknowledgement adds one entry per team member, and disqualified bots no
             // longer count.
-            var start = _takenPositions.Count;
-            var end = _acceptedBots.Count;
-            if (start >= end)
+            if (_takenPositions.Count >= _acceptedBots.Count)
             {
                 _game = new Game(_map, _info, _acceptedBots, _spectators);
                 foreach (var bot in _acceptedBots.Keys)
@@ -524,7 +522,7 @@ namespace RinRServer
                 }
                 // Keys are copied to a separate list before removal because a dictionary cannot be
                 // changed while being enumerated.
-                foreach (var entry in new List<Tuple<string, TeamRole>>(toRemove))
+                foreach (var entry in toRemove)
                     _waitingBots.Remove(entry);
 
                 return true;
