@@ -89,9 +89,8 @@ namespace RinRServer
         /// <summary>
         /// Opens Connection with given Port. Disconnect requires reconnect
         /// </summary>
-        public void OpenConnection(object obj)
+        public void OpenConnection(IPEndPoint point)
         {
-            IPEndPoint point = (IPEndPoint) obj;
             int port = point.Port;
             if (!_connect.OpenConnection(port))
                 return;
@@ -111,9 +110,8 @@ namespace RinRServer
         /// Removes the port's queues before closing the socket, so later sends to that port wait
         /// and then fail in SendMessage instead of writing.
         /// </summary>
-        void CloseConnection(object obj)
+        void CloseConnection(int port)
         {
-            int port = (int) obj;
             _connections.Remove(port);
             if (_sentMessages.ContainsKey(port))
                 _sentMessages.Remove(port);

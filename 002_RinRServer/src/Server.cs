@@ -77,7 +77,7 @@ namespace RinRServer
             // The server's port comes from args[1], so at least two arguments are required;
             // a missing or non-numeric value throws before anything else is set up.
             OwnPort = int.Parse(args[1]);
-            System.Console.Title = "Server: " + OwnPort;
+            Console.Title = "Server: " + OwnPort;
             Debug.Write("Program Started");
 
             CreateMap();
