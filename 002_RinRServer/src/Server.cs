@@ -15,7 +15,7 @@ namespace RinRServer
 
         // Bot ports
         private readonly Dictionary<int, RobotInfo> _acceptedBots = new Dictionary<int, RobotInfo>();
-        // Specator ports
+        // Spectator ports
         private readonly List<int> _spectators = new List<int>();
         
         // Who is currently trying to join the game
@@ -31,9 +31,9 @@ namespace RinRServer
         private readonly List<StartPositionSet> _startList = new List<StartPositionSet>();
         // Marks which start set a team has picked already (for the duration of one game)
         private readonly Dictionary<int, StartPositionSet> _teamSetRequests = new Dictionary<int, StartPositionSet>();
-        // Marks the requests of all bots from which no ACK or DialFalse is received yet
+        // Marks the requests of all bots whose team has not received a NAK for them
         private readonly Dictionary<RobotInfo, Position> _botPositionRequests = new Dictionary<RobotInfo, Position>();
-        // Marks all positions that a specific team requested, but of which it received a dialfalse
+        // Marks all positions that a specific team requested, but for which it received a NAK
         private readonly List<Position> _teamPreviousRequests = new List<Position>();
         // Marks all positions that are occupied by robots during start-up
         private readonly List<Position> _takenPositions = new List<Position>();
